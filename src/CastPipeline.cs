@@ -20,9 +20,12 @@ public static class CastPipeline
     /// </remarks>
     private const int MailboxLatencyMs = 20;
 
-    /// <summary>The single encoded stream, caller into the receiver's listener.</summary>
+    /// <summary>
+    /// The single encoded stream, caller into the receiver's listener. A broken connection ends the
+    /// process rather than reconnecting, so a receiver that drops the stream is noticed.
+    /// </summary>
     public static string ToReceiver(string ip, int port) =>
-        $"srtsink uri=srt://{ip}:{port} mode=caller latency={SrtLatencyMs} wait-for-connection=true sync=false";
+        $"srtsink uri=srt://{ip}:{port} mode=caller latency={SrtLatencyMs} wait-for-connection=true sync=false auto-reconnect=false";
 
     /// <remarks>
     /// A local listener bound to 127.0.0.1 that the relay pulls the stream from.

@@ -715,7 +715,7 @@ public static class IpcBridge
             Broadcast("setup:progress", new { step = "configuring", message = "Sending configuration…" });
             var result = await _setup.ConfigureDeviceAsync(deviceIp, devicePort, wifiSsid, wifiPass, code, deviceName,
                 eapMethod, eapIdentity, eapPassword, phase2Auth, caCertMode, domain, anonymousIdentity,
-                handoffCredentials: resolve.Credentials);
+                credentials: resolve.Credentials);
             {
                 // Leave the hotspot in the background; the device's reply is already read.
                 bool joined = joinedHotspot;
@@ -733,10 +733,10 @@ public static class IpcBridge
             // for the receiver's own reported id.
             var target = new SetupTarget(
                 deviceIp, devicePort, before.DeviceId,
-                rejoinHotspot: device.NeedsHotspotConnection ? device.HotspotSsid : null,
-                previousSsid: previousSsid,
-                expectedSsid: wifiSsid,
-                credentials: resolve.Credentials);
+                HotspotSsid: device.NeedsHotspotConnection ? device.HotspotSsid : null,
+                PreviousSsid: previousSsid,
+                WifiSsid: wifiSsid,
+                Credentials: resolve.Credentials);
 
             var outcome = await _confirm.ConfirmAsync(target, (step, message) =>
                 Broadcast("setup:progress", new { step, message }));
