@@ -72,7 +72,8 @@ internal sealed partial class CastProcess
     private void Note(string? line)
     {
         if (string.IsNullOrWhiteSpace(line)) return;
-        if (line.StartsWith("ERROR")) _error ??= line;
+        // The first element to fail is the cause; the rest fail because it did.
+        if (line.StartsWith("ERROR: from element")) _error ??= line;
         if (line.StartsWith("ERROR") || line.StartsWith("WARNING")) _logger.Warn("gst", line);
     }
 
