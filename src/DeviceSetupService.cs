@@ -10,8 +10,8 @@ namespace Sender.Desktop;
 /// </summary>
 public class DeviceSetupService
 {
-    /// <summary>The IP address of the device on its own setup hotspot.</summary>
-    public const string HotspotIp = "10.42.0.1";
+    /// <summary>The IP address of the device on its own setup hotspot; SENDER_HOTSPOT_IP overrides it.</summary>
+    public static string HotspotIp => Environment.GetEnvironmentVariable("SENDER_HOTSPOT_IP") ?? "10.42.0.1";
     /// <summary>The port the device's own setup portal listens on.</summary>
     public const int HotspotPort = 8080;
 

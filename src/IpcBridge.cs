@@ -690,8 +690,8 @@ public static class IpcBridge
 
                 // The receiver still exposes its API on the hotspot gateway, so point
                 // the config request at that address.
-                deviceIp = "10.42.0.1";
-                devicePort = 8080;
+                deviceIp = DeviceSetupService.HotspotIp;
+                devicePort = DeviceSetupService.HotspotPort;
             }
 
             // Probe the device until it responds; its state seeds the confirmation target.

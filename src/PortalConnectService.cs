@@ -54,7 +54,7 @@ public class PortalConnectService
             var body = JsonSerializer.Serialize(new { code });
             var content = new StringContent(body, Encoding.UTF8, "application/json");
 
-            var response = await Http.PostAsync("https://api.solvovo.example/connect/credentials", content);
+            var response = await Http.PostAsync($"{AppConfig.PortalApiBase}/connect/credentials", content);
             var json = await response.Content.ReadAsStringAsync();
 
             var outcome = ConnectResolve.Classify(response.StatusCode, json);
@@ -89,7 +89,7 @@ public class PortalConnectService
         {
             using var request = new HttpRequestMessage(
                 HttpMethod.Get,
-                $"https://api.solvovo.example/devices/{Uri.EscapeDataString(hardwareId)}/setup-status");
+                $"{AppConfig.PortalApiBase}/devices/{Uri.EscapeDataString(hardwareId)}/setup-status");
             request.Headers.Add("X-Api-Key", apiKey);
 
             using var response = await Http.SendAsync(request);

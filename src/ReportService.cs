@@ -12,7 +12,6 @@ public class ReportService
 {
     private FileLoggerService  logger;
     private StreamingService streamingService;
-    private const string ApiBaseUrl = "https://api.solvovo.example";
 
     public ReportService(FileLoggerService logger, StreamingService streamingService)
     {
@@ -79,7 +78,7 @@ public class ReportService
 
             // A separate 30s client for the upload, longer than the portal service's 8s.
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-            var response = await client.PostAsync($"{ApiBaseUrl}/reports", content);
+            var response = await client.PostAsync($"{AppConfig.PortalApiBase}/reports", content);
 
             if (response.IsSuccessStatusCode)
             {

@@ -159,7 +159,7 @@ public class SetupConfirmationService
             for (int i = 0; i < 4 && state is null; i++)
             {
                 await Task.Delay(TimeSpan.FromSeconds(2));
-                state = await DeviceSetupService.ReadStateAsync("10.42.0.1", 8080);
+                state = await DeviceSetupService.ReadStateAsync(DeviceSetupService.HotspotIp, DeviceSetupService.HotspotPort);
             }
             _logger.Info("Setup", $"Read via hotspot: state={state?.State}, error={state?.LastSetupError}");
             return state;

@@ -181,6 +181,7 @@ public sealed class ReceiverStandIn : IAsyncDisposable
     {
         string? ssid = Str(config, "wifi_ssid");
         if (string.IsNullOrEmpty(ssid)) return Results.Text("wifi_ssid is required", statusCode: 400);
+        lock (_lock) _lastSetupError = null;
         _ = Task.Run(async () =>
         {
             await Task.Delay(1000);

@@ -16,11 +16,16 @@ public sealed class Bridge : IAppHost
     private static readonly Lazy<Bridge> Shared = new(() =>
     {
         Environment.SetEnvironmentVariable("SENDER_WIFI_NETWORKS", "Home:80,SolvoVo-Setup-T1:60");
+        Environment.SetEnvironmentVariable("SENDER_HOTSPOT_IP", HotspotIp);
+        Environment.SetEnvironmentVariable("SENDER_PORTAL_API_BASE", PortalUrl);
         var bridge = new Bridge();
         IpcBridge.Init(Shell.BuildPlatform(), bridge);
         return bridge;
     });
     private static int _nextId;
+
+    /// <summary>Where the setup hotspot's receiver and the portal stand-in are for the tests.</summary>
+    public const string HotspotIp = "127.0.0.39", PortalUrl = "http://127.0.0.1:9123";
 
     private readonly BlockingCollection<JsonElement> _posts = new();
     private readonly List<JsonElement> _seen = new();
