@@ -3,6 +3,7 @@
 // key, an expired code (--expired), device registrations in memory, and uploaded reports stored
 // in a folder (--reports, printed at start).
 using System.Text.Json;
+using static Sender.Desktop.Stubs.RequestJson;
 
 namespace Sender.Desktop.Stubs;
 
@@ -42,7 +43,7 @@ public sealed class PortalStandIn : IAsyncDisposable
         _app = builder.Build();
         _app.MapPost("/connect/credentials", async (HttpRequest r) =>
         {
-            int status = CodeStatus(Str(await Body(r), "code"));
+            int status = CodeStatus(Str(await ReadAsync(r), "code"));
             return status == 200
                 ? Results.Json(new { api_key = _apiKey, org_slug = "stand-in-org", portal_base = _url })
                 : Results.StatusCode(status);
@@ -54,7 +55,7 @@ public sealed class PortalStandIn : IAsyncDisposable
         });
         _app.MapPost("/devices/{id}/register", async (string id, HttpRequest r) =>
         {
-            var body = await Body(r);
+            var body = await ReadAsync(r);
             int status = Str(body, "api_key") is { } key ? (key == _apiKey ? 200 : 404) : CodeStatus(Str(body, "connection_code"));
             if (status == 200) lock (_registered) _registered.Add(id);
             return Results.StatusCode(status);
@@ -79,15 +80,7 @@ public sealed class PortalStandIn : IAsyncDisposable
     private int CodeStatus(string? code) =>
         code?.Trim() == _code ? 200 : _expired is not null && code?.Trim() == _expired ? 410 : 404;
 
-    private static async Task<JsonElement> Body(HttpRequest r)
-    {
-        try { return (await JsonDocument.ParseAsync(r.Body)).RootElement; }
-        catch (JsonException) { return default; }
-    }
 
-    private static string? Str(JsonElement body, string key) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String
-            ? v.GetString() : null;
 
     public async ValueTask DisposeAsync()
     {

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using static Sender.Desktop.Stubs.RequestJson;
 using Sender.Desktop;
 
 namespace Sender.Desktop.Stubs;
@@ -68,11 +69,11 @@ public sealed class ReceiverStandIn : IAsyncDisposable
         _app = builder.Build();
         _app.MapGet("/state", () => Results.Json(ReadState()));
         _app.MapGet("/settings", () => Results.Json(new { resolution = _resolution, pinRequired = _pin is not null }));
-        _app.MapPost("/start", async (HttpRequest r) => Start(await ReadBody(r)));
+        _app.MapPost("/start", async (HttpRequest r) => Start(await ReadAsync(r)));
         _app.MapPost("/stop", () => { EndCast(); return Results.Ok(); });
         _app.MapPost("/audio", async (HttpRequest r) =>
         {
-            var body = await ReadBody(r);
+            var body = await ReadAsync(r);
             lock (_lock) _audio = body.TryGetProperty("on", out var on) && on.ValueKind == JsonValueKind.True;
             return Results.Ok();
         });
@@ -80,7 +81,7 @@ public sealed class ReceiverStandIn : IAsyncDisposable
         {
             lock (_lock) return Results.Json(new { state = _setup ? "setup" : "idle", deviceId = _deviceId, lastSetupError = _lastSetupError });
         });
-        _app.MapPost("/api/config", async (HttpRequest r) => Configure(await ReadBody(r)));
+        _app.MapPost("/api/config", async (HttpRequest r) => Configure(await ReadAsync(r)));
         await _app.StartAsync();
         _ = AnnounceAsync(_stop.Token);
         _ = WatchStreamAsync(_stop.Token);
@@ -91,15 +92,7 @@ public sealed class ReceiverStandIn : IAsyncDisposable
         lock (_lock) return new { state = _state, busy = _state is "connecting" or "streaming", multiStreamingEnabled = _multi };
     }
 
-    private static async Task<JsonElement> ReadBody(HttpRequest r)
-    {
-        try { return (await JsonDocument.ParseAsync(r.Body)).RootElement; }
-        catch (JsonException) { return default; }
-    }
 
-    private static string? Str(JsonElement body, string key) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String
-            ? v.GetString() : null;
 
     /// <summary>401 for a missing or wrong PIN, 409 while a cast runs; else the SRT listener comes up.</summary>
     private IResult Start(JsonElement body)
