@@ -145,17 +145,8 @@ public partial class StreamingService
     }
 
     /// <summary>Whether the receiver has multi-streaming on; null when it does not answer.</summary>
-    public static async Task<bool?> ReadMultiStreamingAsync(string ip)
-    {
-        try
-        {
-            return ReceiverStateJson.MultiStreamingEnabled(await Http.GetStringAsync(ControlUrl(ip, "state")));
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return null;
-        }
-    }
+    public static async Task<bool?> ReadMultiStreamingAsync(string ip) =>
+        await TryReadStateAsync(ip) is { } json ? ReceiverStateJson.MultiStreamingEnabled(json) : null;
 
     /// <summary>POST /start for one screen, its outcome handed to MultiCastScreens.</summary>
     private async Task AskStartAsync(CastScreen screen)
@@ -189,9 +180,8 @@ public partial class StreamingService
             {
                 await Task.WhenAll(CurrentMultiCastScreens().Select(async screen =>
                 {
-                    var state = ReceiverCastState.Unknown;
-                    try { state = ReceiverStateJson.CastState(await Http.GetStringAsync(ControlUrl(screen.Ip, "state"), token)); }
-                    catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { }
+                    var state = await TryReadStateAsync(screen.Ip, token) is { } json
+                        ? ReceiverStateJson.CastState(json) : ReceiverCastState.Unknown;
                     Act(screen, screens => screens.OnPoll(screen.Ip, state, Now));
                 }));
             }

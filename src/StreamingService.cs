@@ -191,9 +191,19 @@ public partial class StreamingService
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            throw new InvalidOperationException($"Couldn't reach the device at {ip}. Make sure it's on and on this network.", ex);
+            throw Unreachable(ip, ex);
         }
     }
+
+    /// <summary>GET /state; null when the receiver does not answer.</summary>
+    private static async Task<string?> TryReadStateAsync(string ip, CancellationToken token = default)
+    {
+        try { return await Http.GetStringAsync(ControlUrl(ip, "state"), token); }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return null; }
+    }
+
+    private static InvalidOperationException Unreachable(string ip, Exception ex) =>
+        new($"Couldn't reach the device at {ip}. Make sure it's on and on this network.", ex);
 
     /// <summary>POST /start; the status tells started (2xx), PIN (401) or busy (409).</summary>
     private static async Task<HttpStatusCode> PostStartAsync(string ip, string? pin, bool audio)
@@ -205,7 +215,7 @@ public partial class StreamingService
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            throw new InvalidOperationException($"Couldn't reach the device at {ip}. Make sure it's on and on this network.", ex);
+            throw Unreachable(ip, ex);
         }
     }
 
