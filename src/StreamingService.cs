@@ -101,16 +101,21 @@ public partial class StreamingService
         _cast = StartCast(screen, width, height, CastPipeline.ToReceiver(device.IP, device.Port), reason =>
         {
             _logger.Warn("Streaming", $"Pipeline died ({reason})");
+            if (!IsMultiCasting) RestoreLocalAudio();
             PipelineDiedUnexpectedly?.Invoke(reason);
         });
         _logger.Info("Streaming", $"Casting to {device.Name} ({device.IP}) at {width}x{height} with {LastEncoder}");
     }
 
-    /// <summary>Ends the local pipeline and audio capture; the receiver is told apart.</summary>
+    /// <summary>
+    /// Ends the local pipeline and audio capture, and gives the speaker back unless a multi-cast
+    /// still holds it; the receiver is told apart.
+    /// </summary>
     public void KillLocalProcess()
     {
         _cast?.Stop();
         _cast = null;
+        if (!IsMultiCasting) RestoreLocalAudio();
     }
 
     /// <summary>POST /stop to the receiver of the last cast; true when it took it.</summary>

@@ -23,8 +23,6 @@ public sealed class PortalStandIn : IAsyncDisposable
         _reportsDir = o.Value("--reports") ?? Path.Combine(Path.GetTempPath(), "portal-stand-in-reports");
     }
 
-    public string ReportsDirectory => _reportsDir;
-
     public static async Task<int> RunAsync(string[] args)
     {
         await using var portal = new PortalStandIn(new Options(args));
@@ -79,8 +77,6 @@ public sealed class PortalStandIn : IAsyncDisposable
     /// <summary>200 for the organisation's code, 410 for the expired one, else 404.</summary>
     private int CodeStatus(string? code) =>
         code?.Trim() == _code ? 200 : _expired is not null && code?.Trim() == _expired ? 410 : 404;
-
-
 
     public async ValueTask DisposeAsync()
     {

@@ -92,8 +92,6 @@ public sealed class ReceiverStandIn : IAsyncDisposable
         lock (_lock) return new { state = _state, busy = _state is "connecting" or "streaming", multiStreamingEnabled = _multi };
     }
 
-
-
     /// <summary>401 for a missing or wrong PIN, 409 while a cast runs; else the SRT listener comes up.</summary>
     private IResult Start(JsonElement body)
     {

@@ -74,7 +74,13 @@ public sealed class StandInAudio : ISystemAudio
     public int SampleRate => 48000;
     public int Channels => 2;
     public bool IsSpeakerMuted() => _muted;
-    public void SetSpeakerMuted(bool muted) => _muted = muted;
+
+    /// <summary>Printed, as the console host prints what a window would do.</summary>
+    public void SetSpeakerMuted(bool muted)
+    {
+        _muted = muted;
+        Console.Error.WriteLine(muted ? "[speaker] muted" : "[speaker] unmuted");
+    }
 
     public IAudioCapture? Start(Action<byte[], int>? onPcm)
     {

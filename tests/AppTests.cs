@@ -26,7 +26,11 @@ public class AppTests
         Assert.False(string.IsNullOrEmpty(Ui.Ask("app:version").GetProperty("version").GetString()));
         Assert.True(Ui.Ask("app:features").GetProperty("multiCast").GetBoolean());
         Assert.True(Ui.Ask("logs:open").GetProperty("ok").GetBoolean());
-        Ui.Send("log:error", new { message = "from the page" });
+        string message = "from the page " + Guid.NewGuid();
+        Ui.Send("log:error", new { message });
+        using (var log = new StreamReader(new FileStream(Path.Combine(Ui.OpenedFolder!, $"solvovo-{DateTime.Now:yyyy-MM-dd}.log"),
+                   FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            Assert.Contains(message, log.ReadToEnd());
         int closes = Ui.Closes;
         Ui.Send("window:close");
         Assert.Equal(closes + 1, Ui.Closes);

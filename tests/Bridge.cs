@@ -18,8 +18,9 @@ public sealed class Bridge : IAppHost
         Environment.SetEnvironmentVariable("SENDER_WIFI_NETWORKS", "Home:80,SolvoVo-Setup-T1:60");
         Environment.SetEnvironmentVariable("SENDER_HOTSPOT_IP", HotspotIp);
         Environment.SetEnvironmentVariable("SENDER_PORTAL_API_BASE", PortalUrl);
-        var bridge = new Bridge();
-        IpcBridge.Init(Shell.BuildPlatform(), bridge);
+        var platform = Shell.BuildPlatform();
+        var bridge = new Bridge { Speaker = platform.Audio };
+        IpcBridge.Init(platform, bridge);
         return bridge;
     });
     private static int _nextId;
@@ -32,6 +33,9 @@ public sealed class Bridge : IAppHost
 
     public static Bridge Instance => Shared.Value;
     public int Closes { get; private set; }
+    public string? OpenedFolder { get; private set; }
+    /// <summary>The stand-in platform's system sound, whose speaker a cast mutes.</summary>
+    public ISystemAudio Speaker { get; private init; } = null!;
 
     /// <summary>Sends one IPC line and returns the reply's payload (Undefined when it has none).</summary>
     public JsonElement Ask(string action, object? payload = null, int seconds = 20)
@@ -77,7 +81,7 @@ public sealed class Bridge : IAppHost
     public void Minimize() { }
     public void ToggleMaximize() { }
     public void Close() => Closes++;
-    public void OpenFolder(string path) { }
+    public void OpenFolder(string path) => OpenedFolder = path;
 }
 
 /// <summary>Receiver stand-ins in this process, as `stubs receiver …` would start them.</summary>

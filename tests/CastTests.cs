@@ -21,14 +21,17 @@ public class CastTests
     {
         await using var tv = await ScannedReceiverAsync("--ip", "127.0.0.22", "--name", "TV", "--id", "tv-22");
 
+        Ui.Speaker.SetSpeakerMuted(false);
         Assert.True(Ui.Ask("stream:start", new { deviceId = "tv-22" }).GetProperty("ok").GetBoolean());
         var started = Ui.Event("stream:started");
         Assert.Equal(("x264enc", "h264", "1280x720"), (started.GetProperty("encoder").GetString(),
             started.GetProperty("codec").GetString(), started.GetProperty("resolution").GetString()));
         Assert.Equal("x264enc", Ui.Ask("encoder:current").GetProperty("encoder").GetString());
         Assert.True(await tv.ReachesAsync("streaming"));
+        Assert.True(Ui.Speaker.IsSpeakerMuted());
 
         Assert.True(Ui.Ask("stream:stop").GetProperty("ok").GetBoolean());
+        Assert.False(Ui.Speaker.IsSpeakerMuted());
         Ui.Event("stream:stopped");
         Assert.True(await tv.ReachesAsync("idle", 5));
     }
@@ -66,6 +69,7 @@ public class CastTests
         await tv.DisposeAsync();
         Assert.Contains("lost the connection", Ui.Event("stream:error", seconds: 30).GetProperty("message").GetString());
         Assert.Equal("connection_lost", Ui.Event("stream:stopped").GetProperty("reason").GetString());
+        Assert.False(Ui.Speaker.IsSpeakerMuted());
     }
 
     /// <summary>A capture source that fails, as a screen capture does when its monitor goes away.</summary>

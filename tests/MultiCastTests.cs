@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 
 namespace Sender.Desktop.Tests;
@@ -57,7 +56,8 @@ public class MultiCastTests
         Ui.Ask("multicast:start", new { deviceIds = new[] { "mc-45" } });
         AllStreaming("127.0.0.45");
 
-        Process.Start("pkill", ["-f", "localaddress=127.0.0.45 "]).WaitForExit();
+        using var http = new HttpClient();
+        (await http.PostAsync("http://127.0.0.45:8080/stop", null)).EnsureSuccessStatusCode();
         Ui.Event("multicast:state", s => Screen(s, "127.0.0.45")?.GetProperty("state").GetString() == "Rearming", seconds: 30);
         AllStreaming("127.0.0.45");
         Ui.Ask("multicast:stop");
