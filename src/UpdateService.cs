@@ -14,9 +14,10 @@ public class UpdateService
 
     /// <summary>
     /// Both methods build their own UpdateManager against this same feed, so the two must stay in
-    /// step.
+    /// step. SENDER_UPDATE_URL, when set, points it at another feed.
     /// </summary>
-    private const string UpdateUrl = "https://api.solvovo.com/releases/sender";
+    private static string UpdateUrl =>
+        Environment.GetEnvironmentVariable("SENDER_UPDATE_URL") ?? "https://api.solvovo.com/releases/sender";
 
     /// <summary>
     /// Set only after the download completes; a failed download leaves it false even though
