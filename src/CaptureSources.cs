@@ -12,17 +12,18 @@ public static class CaptureSources
 
     /// <summary>
     /// Captures by monitor handle. The hardware path keeps NV12 frames in D3D11 memory;
-    /// the software path downloads them and converts to a plain I420 frame.
+    /// the software path downloads them, converts and scales them to a plain I420 frame.
     /// </summary>
     public static string D3D11(ulong monitorHandle, int width, int height, int fps, bool hardware)
     {
         // Software path: frames leave GPU memory through d3d11download before videoconvert, so its
-        // caps carry no D3D11Memory feature.
+        // caps carry no D3D11Memory feature; videoscale brings the monitor's own size to the asked one.
         if (!hardware)
             return string.Join(" ",
                 $"d3d11screencapturesrc monitor-handle={monitorHandle} show-cursor=true",
                 "! d3d11download",
                 "! videoconvert",
+                "! videoscale",
                 $"! video/x-raw,format=I420,width={width},height={height},framerate={fps}/1");
 
         // Hardware path: frames never leave D3D11 memory, so the encoder that follows must accept

@@ -119,10 +119,12 @@ public class MultiCastScreens
     public CastScreen? Remove(string ip, TimeSpan now)
     {
         if (!_screens.Remove(ip, out var screen)) return null;
-        // A screen that ended in failure leaves no own-session mark, so a later busy reply is not
-        // taken as ours.
+        // A screen that ended in failure leaves no own-session mark, not even one from a failed
+        // start, so a later busy reply is not taken as ours.
         if (screen.State != ScreenCastState.Failed)
             _ownSessionAt[ip] = now;
+        else
+            _ownSessionAt.Remove(ip);
         return screen;
     }
 

@@ -72,8 +72,8 @@ public class CastTests
         Assert.False(Ui.Speaker.IsSpeakerMuted());
     }
 
-    /// <summary>A capture source that fails, as a screen capture does when its monitor goes away.</summary>
-    private sealed class BrokenCapture : IMediaBackend
+    /// <summary>The stand-in media backend with a capture source of the test's choosing.</summary>
+    private sealed class Capture(Func<int, int, int, string> source) : IMediaBackend
     {
         private readonly StandInMedia _media = new();
         public string? GstLaunchPath => _media.GstLaunchPath;
@@ -83,7 +83,7 @@ public class CastTests
         public string HardwareProbeSource => _media.HardwareProbeSource;
         public IReadOnlyList<string> HardwareProbeElements => [];
         public string CaptureSource(ScreenInfo screen, int width, int height, int fps, bool hardware) =>
-            $"filesrc location=/no/such/screen ! rawvideoparse width={width} height={height} format=i420 framerate={fps}/1";
+            source(width, height, fps);
         public INativeVideo StartNativeVideo(ScreenInfo s, int w, int h, int fps, int kbps) => throw new NotSupportedException();
         public bool TieToAppLifetime(Process child) => false;
     }
@@ -92,7 +92,9 @@ public class CastTests
     public async Task ACaptureThatFailsEndsTheCastAsCaptureStopped()
     {
         await using var tv = await Receivers.StartAsync("--ip", "127.0.0.26", "--name", "TV");
-        var streaming = new StreamingService(new FileLoggerService(), new BrokenCapture(), new StandInAudio());
+        // A capture that fails, as a screen capture does when its monitor goes away.
+        var streaming = new StreamingService(new FileLoggerService(), new Capture((width, height, fps) =>
+            $"filesrc location=/no/such/screen ! rawvideoparse width={width} height={height} format=i420 framerate={fps}/1"), new StandInAudio());
         var ended = new TaskCompletionSource<CastEndReason>();
         streaming.PipelineDiedUnexpectedly += reason => ended.TrySetResult(reason);
 
@@ -100,5 +102,22 @@ public class CastTests
             new ScreenInfo("Screen", 0, 0, 640, 360), null);
         Assert.Equal(CastEndReason.CaptureStopped, await ended.Task.WaitAsync(TimeSpan.FromSeconds(20)));
         Assert.False(streaming.IsStreaming);
+    }
+
+    [Fact]
+    public async Task TheSoftwareCaptureScalesTheMonitorToTheCastSize()
+    {
+        await using var tv = await Receivers.StartAsync("--ip", "127.0.0.27", "--name", "TV");
+        // This machine has no d3d11 capture: an 800x600 test pattern stands for the monitor.
+        var streaming = new StreamingService(new FileLoggerService(), new Capture((width, height, fps) =>
+            CaptureSources.D3D11(1, width, height, fps, hardware: false).Replace(
+                "d3d11screencapturesrc monitor-handle=1 show-cursor=true ! d3d11download",
+                "videotestsrc is-live=true ! video/x-raw,width=800,height=600")), new StandInAudio());
+
+        await streaming.StartAsync(new ReceiverDevice("TV", "127.0.0.27", 5000, false, null, null),
+            new ScreenInfo("Screen", 0, 0, 640, 360), null);
+        Assert.True(await tv.ReachesAsync("streaming"));
+        Assert.True(streaming.IsStreaming);
+        streaming.KillLocalProcess();
     }
 }
