@@ -19,7 +19,7 @@ public enum StartOutcome { Started, PinRequired, Busy, Error }
 // said "not us" (HTTP 2xx + a definitive body with wrong shape / student id / version). Everything else —
 // DNS failure, SSL/cert error, connection or read timeout, HTTP 4xx/5xx, an empty or 2xx+unparseable 200 —
 // is Unreachable. A hotspot-past-bridges read timeout or a cert error on a real receiver must NOT demote
-// (WS-15.1) and must NOT look like "receiver not found" (WS-17).
+// and must NOT look like "receiver not found".
 public enum ResolveKind { Resolved, Rejected, Unreachable }
 
 // Why a screen left casting — the one thing the chip label can't say: WHOSE failure actually.
@@ -37,7 +37,7 @@ public enum ScreenCastState { Starting, Streaming, Rearming, NotResponding, Fail
 // Why a screen's cast could not be established — named instead of reconstructed from message text.
 public enum ScreenFailure { None, PinRequired, Busy, Unreachable }
 
-// How the sender got onto the hotspot — decides what release does with it (TASK-4 / WS-5.1).
+// How the sender got onto the hotspot — decides what release does with it.
 // Joined = it was already there (pre-existing profile), so release must never yank it.
 // Adopted = auto-switched but the SSID was already saved, so it switched to a profile that
 // already existed — release rejoins the user's own home Wi-Fi, not whatever this build
@@ -56,16 +56,16 @@ public enum ConfirmVerdict { Pending, Connected, Failed, AskDevice, Blocked, Unc
 //   InSetup   — it was at WiFi setup when the receiver answered: Join WiFi is a real, definite choice
 //   LeftSetup — it answered the ownership question, so it's past the join instruction: Join WiFi is
 //                "didn't work" or a no-op, never the first-time instruction again — but ONLY until the
-//                sender's own network changes, which is exactly what re-arms the check (WS-4.3)
+//                sender's own network changes, which is exactly what re-arms the check
 //   NoAnswer  — the receiver had no idea either, so Join WiFi stays the only offered action
 // Memory is keyed on the network it was learned on, and resets the moment the sender is on a
 // different network than that — the answer is about where THIS device is, so a new network is
-// a new question, never the old answer carried forward (WS-4.4).
+// a new question, never the old answer carried forward.
 public enum DeviceWhereabouts { NotAsked, InSetup, LeftSetup, NoAnswer }
 
 // Setup-mode WiFi-join failures relayed from the receiver. The string VALUES ride the websocket
 // (wifi_result.reason) and the receiver sends exactly these — never translate them on the way out,
-// or mixed-version links silently degrade (TASK-8). The receiver maps whatever interpolated OS error
+// or mixed-version links silently degrade. The receiver maps whatever interpolated OS error
 // text it caught onto one of these before relaying, so nothing free-form ever crosses the wire.
 public static class SetupErrors
 {
