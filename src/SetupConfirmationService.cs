@@ -79,7 +79,7 @@ public class SetupConfirmationService
                 case ConfirmVerdict.Blocked:
                     _logger.Warn("Setup", "Device joined the network but never checked in with the portal");
                     return new SetupResult(false, SetupErrorMessages.Blocked(target.WifiSsid),
-                        "portal_unreachable");
+                        SetupErrors.PortalUnreachable);
                 case ConfirmVerdict.Unconfirmed:
                     _logger.Warn("Setup", "Device left setup but this computer couldn't reach the portal to confirm");
                     return new SetupResult(false, SetupErrorMessages.Unconfirmed);

@@ -14,9 +14,9 @@ public static class SetupErrorMessages
     /// </summary>
     public static string For(string code, string? wifiSsid = null) => code switch
     {
-        "invalid_code" => "That connection code was invalid or expired. Generate a fresh one and try again.",
-        "wifi_failed" => "The device couldn't join the network. Double-check the WiFi name and password.",
-        "portal_unreachable" => Blocked(wifiSsid),
+        SetupErrors.InvalidCode => "That connection code was invalid or expired. Generate a fresh one and try again.",
+        SetupErrors.WifiFailed => "The device couldn't join the network. Double-check the WiFi name and password.",
+        SetupErrors.PortalUnreachable => Blocked(wifiSsid),
         _ => "Setup failed: " + code
     };
 
