@@ -16,13 +16,13 @@ public class PortalConnectService
     /// One client shared by all instances; each request gets 8 seconds.
     /// </summary>
     private readonly static HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };
-    private FileLoggerService  logger;
+    private FileLoggerService _logger;
     private readonly Dictionary<string, ResolvedCredentials> _resolved;
     private string? _registrationProblem;
 
     public PortalConnectService(FileLoggerService logger)
     {
-        this.logger = logger;
+        _logger = logger;
         // Case is ignored for both code and device id in the cache key.
         _resolved = new Dictionary<string, ResolvedCredentials>(StringComparer.OrdinalIgnoreCase);
     }
@@ -45,7 +45,7 @@ public class PortalConnectService
         var cacheKey = CacheKey(code, deviceId);
         if (_resolved.TryGetValue(cacheKey, out var cached))
         {
-            logger.Info("Setup", "Reusing credentials already resolved for this device (retry)");
+            _logger.Info("Setup", "Reusing credentials already resolved for this device (retry)");
             return ResolveOutcome.Resolved(cached);
         }
 
@@ -64,10 +64,10 @@ public class PortalConnectService
             if (outcome.Credentials is { } resolved)
             {
                 _resolved[cacheKey] = resolved;
-                logger.Info("Setup", $"Connection code resolved, org: {resolved.OrgSlug}");
+                _logger.Info("Setup", $"Connection code resolved, org: {resolved.OrgSlug}");
             }
             else if (outcome.Kind == ResolveKind.Rejected)
-                logger.Warn("Setup", $"Portal rejected connection code: {outcome.Message}");
+                _logger.Warn("Setup", $"Portal rejected connection code: {outcome.Message}");
 
             return outcome;
         }
@@ -75,7 +75,7 @@ public class PortalConnectService
         {
             // Any failure of the request or read, including the timeout, counts as unreachable and
             // is never cached.
-            logger.Warn("Setup", $"Code pre-resolve unreachable ({ex.Message}), falling back to device-side resolve");
+            _logger.Warn("Setup", $"Code pre-resolve unreachable ({ex.Message}), falling back to device-side resolve");
             return ResolveOutcome.Unreachable();
         }
     }
@@ -126,8 +126,8 @@ public class PortalConnectService
         // recovery.
         if (problem == _registrationProblem) return;
 
-        if (problem is null) logger.Info("Setup", "Portal registration check working again");
-        else logger.Warn("Setup", $"Portal registration check failed: {problem}");
+        if (problem is null) _logger.Info("Setup", "Portal registration check working again");
+        else _logger.Warn("Setup", $"Portal registration check failed: {problem}");
 
         _registrationProblem = problem;
     }

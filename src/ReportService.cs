@@ -10,13 +10,13 @@ namespace Sender.Desktop;
 
 public class ReportService
 {
-    private FileLoggerService  logger;
-    private StreamingService streamingService;
+    private FileLoggerService _logger;
+    private StreamingService _streamingService;
 
     public ReportService(FileLoggerService logger, StreamingService streamingService)
     {
-        this.logger = logger;
-        this.streamingService = streamingService;
+        _logger = logger;
+        _streamingService = streamingService;
     }
 
     public async Task<ReportResult> SubmitAsync(string? description = null)
@@ -26,13 +26,13 @@ public class ReportService
 
         try
         {
-            var logDir = logger.LogDirectory;
+            var logDir = _logger.LogDirectory;
             // Nothing is sent when the folder is missing or holds no .log files; no temp files
             // exist yet to clean up.
             if (!Directory.Exists(logDir) || Directory.GetFiles(logDir, "*.log").Length == 0)
                 return new ReportResult(false, "No logs to submit.");
 
-            logger.Info("Report", "Preparing report submission...");
+            _logger.Info("Report", "Preparing report submission...");
 
             // Zip logs
             tempZip = Path.Combine(Path.GetTempPath(), $"solvovo-report-{Guid.NewGuid():N}.zip");
@@ -63,8 +63,8 @@ public class ReportService
             content.Add(new StringContent("sender"), "source");
 
             // The encoder the streaming service picked last.
-            if (!string.IsNullOrWhiteSpace(this.streamingService.LastEncoder))
-                content.Add(new StringContent(this.streamingService.LastEncoder), "encoder");
+            if (!string.IsNullOrWhiteSpace(_streamingService.LastEncoder))
+                content.Add(new StringContent(_streamingService.LastEncoder), "encoder");
 
             if (!string.IsNullOrWhiteSpace(description))
                 content.Add(new StringContent(description), "description");
@@ -82,24 +82,24 @@ public class ReportService
 
             if (response.IsSuccessStatusCode)
             {
-                logger.Info("Report", "Report submitted successfully");
+                _logger.Info("Report", "Report submitted successfully");
                 return new ReportResult(true, "Report submitted!");
             }
             else
             {
                 var errBody = await response.Content.ReadAsStringAsync();
-                logger.Warn("Report", $"Submission failed: {response.StatusCode} {errBody}");
+                _logger.Warn("Report", $"Submission failed: {response.StatusCode} {errBody}");
                 return new ReportResult(false, $"Server error ({(int)response.StatusCode})");
             }
         }
         catch (TaskCanceledException)
         {
-            logger.Warn("Report", "Report submission timed out");
+            _logger.Warn("Report", "Report submission timed out");
             return new ReportResult(false, "Request timed out — check your connection.");
         }
         catch (Exception ex)
         {
-            logger.Error("Report", "Report submission error", ex);
+            _logger.Error("Report", "Report submission error", ex);
             return new ReportResult(false, $"Failed: {ex.Message}");
         }
         finally
