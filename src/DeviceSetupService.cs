@@ -48,7 +48,7 @@ public class DeviceSetupService
             // here does not mean it has joined the network.
             if (response.IsSuccessStatusCode)
             {
-                _logger.Info("Setup", $"Device accepted configuration");
+                _logger.Info("Setup", "Device accepted configuration");
                 return new SetupResult(true, "Device is configuring...", null);
             }
             else

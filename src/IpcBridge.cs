@@ -707,7 +707,7 @@ public static class IpcBridge
             if (before is null)
             {
                 // Probe gave up: leave the hotspot again before reporting the failure.
-                await Task.Run(() => WifiExtensions.LeaveSetupHotspot(_wifi, joinedHotspot, previousSsid));
+                await Task.Run(() => _wifi.LeaveSetupHotspot(joinedHotspot, previousSsid));
                 Reply(requestId, new { success = false, message = "Couldn't reach the device. Make sure it's powered on and showing the setup screen." });
                 return;
             }
@@ -716,12 +716,8 @@ public static class IpcBridge
             var result = await _setup.ConfigureDeviceAsync(deviceIp, devicePort, wifiSsid, wifiPass, code, deviceName,
                 eapMethod, eapIdentity, eapPassword, phase2Auth, caCertMode, domain, anonymousIdentity,
                 credentials: resolve.Credentials);
-            {
-                // Leave the hotspot in the background; the device's reply is already read.
-                bool joined = joinedHotspot;
-                string ssidToReconnect = previousSsid;
-                _ = Task.Run(() => WifiExtensions.LeaveSetupHotspot(_wifi, joined, ssidToReconnect));
-            }
+            // Leave the hotspot in the background; the device's reply is already read.
+            _ = Task.Run(() => _wifi.LeaveSetupHotspot(joinedHotspot, previousSsid));
             if (!result.Success)
             {
                 Reply(requestId, new { success = false, message = result.Message });
@@ -824,8 +820,8 @@ public static class IpcBridge
     {
         // The app version rides in the assembly's informational version; an unset
         // 1.0.0 means a dev build.
-        var asm = System.Reflection.Assembly.GetEntryAssembly() ?? System.Reflection.Assembly.GetExecutingAssembly();
-        string info = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        var asm = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+        string info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         if (!string.IsNullOrEmpty(info))
         {
             // Build metadata after '+' is dropped, e.g. "1.4.2+abc123" gives "1.4.2". The check is
