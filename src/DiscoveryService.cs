@@ -87,7 +87,7 @@ public class DiscoveryService
         if (device.IsSetup) return device;
         try
         {
-            var json = await Http.GetStringAsync($"http://{device.IP}:{DeviceSetupService.HotspotPort}/settings");
+            var json = await Http.GetStringAsync(StreamingService.ControlUrl(device.IP, "settings"));
             return device with { PinRequired = ReceiverSettingsParser.Parse(json).PinRequired };
         }
         catch (Exception ex)

@@ -183,7 +183,8 @@ public partial class StreamingService
         return p.ExitCode == 0;
     }
 
-    private static string ControlUrl(string ip, string path) => $"http://{ip}:{DeviceSetupService.HotspotPort}/{path}";
+    /// <summary>A receiver control API address, shared with discovery's /settings read.</summary>
+    internal static string ControlUrl(string ip, string path) => $"http://{ip}:{DeviceSetupService.HotspotPort}/{path}";
 
     /// <summary>A GET on the receiver's control API; a refused or failed call reads as a plain message.</summary>
     private static async Task<string> ReceiverGetAsync(string ip, string path)
